@@ -203,7 +203,8 @@ namespace Tests
             var host = HostRun.Start();
             var model = host.Import("model pair mm\npart a 0 0 0 2 2 2\npart b 4 0 0 6 2 2");
             var key = "explode transform of part 1 of pair";
-            Assert.Null(((ITimeKeyedTransform)host.Synchronizer(key)).Definitions);
+            Assert.All(model.GetConfiguration().PartManager.Parts, part =>
+                Assert.IsType<TimeKeyedTransform>(host.Synchronizer("explode transform of part " + part.Id + " of pair")));
 
             host.SceneState.DisplayedModelDataRef = model.GetDataReference();
             host.SceneState.IsExplodeEnabled = true;
