@@ -137,6 +137,16 @@ namespace Example
         public void Publish(string eventName, params (string Key, object Value)[] data) =>
             GraphicsEventManager.Instance.PublishAndWait(new Event(eventName, data));
 
+        public void Publish(string eventName, Model model) => Publish(eventName, ("DataReference", model.GetDataReference()));
+
+        public void OutputsGenerated() => Publish("ContainerOutputsGenerated", ("Container", Study));
+
+        public void Delete(Model model)
+        {
+            model.Delete();
+            Publish(GraphicsEventManager.ObjectDeletedEventName, model);
+        }
+
         bool IEventFilter.IsMatch(IEvent eventInformation) => eventInformation is StandardMessageEvent;
 
         void IEventObserver.Receive(IEvent eventInformation) => Warnings.Add((string)eventInformation.GetData("Text"));

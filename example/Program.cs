@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using Ans.SceneGraph.Components;
 using Ans.Vis.Core.Synchronize;
-using Melmedex.Core.DataModel;
 using Melmedex.Study.Core.FeatureNames;
 using Melmedex.Study.Core.Objects;
 using Melmedex.Study.Core.SolverManager;
@@ -28,9 +27,9 @@ namespace Example
 
             var model = host.Open(File.ReadLines(args[0]));
             var modelRef = model.GetDataReference();
-            host.Publish(GraphicsEventManager.ObjectCreatedEventName, ("DataReference", modelRef));
+            host.Publish(GraphicsEventManager.ObjectCreatedEventName, model);
             Show(host, "model " + modelRef.Name + " created");
-            host.Publish("ContainerOutputsGenerated", ("Container", host.Study));
+            host.OutputsGenerated();
             Show(host, "outputs of the import generated");
 
             var keyGenerator = host.KeyGenerator;
@@ -57,8 +56,7 @@ namespace Example
                     + (ReferenceEquals(first, second) ? ", the second from the cache" : ", computed again"));
             }
 
-            model.Delete();
-            host.Publish(GraphicsEventManager.ObjectDeletedEventName, ("DataReference", modelRef));
+            host.Delete(model);
             Show(host, "model deleted; what is left");
         }
 

@@ -30,23 +30,12 @@ namespace Tests
 
         public static Model Open(this Host host, string text = Bracket) => host.Open(text.Split('\n'));
 
-        public static void Publish(this Host host, string eventName, Model model) =>
-            host.Publish(eventName, ("DataReference", model.GetDataReference()));
-
-        public static void OutputsGenerated(this Host host) => host.Publish("ContainerOutputsGenerated", ("Container", host.Study));
-
         public static Model Import(this Host host, string text = Bracket)
         {
             var model = host.Open(text);
             host.Publish(GraphicsEventManager.ObjectCreatedEventName, model);
             host.OutputsGenerated();
             return model;
-        }
-
-        public static void Delete(this Host host, Model model)
-        {
-            model.Delete();
-            host.Publish(GraphicsEventManager.ObjectDeletedEventName, model);
         }
 
         public static object Synchronizer(this Host host, string name) =>
