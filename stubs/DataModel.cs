@@ -114,12 +114,14 @@ namespace Melmedex.Core.DataModel.DataObjects
         public DataReference GetDataReference() => _reference;
 
         /// <summary>
-        /// Takes the object out of its container; its reference binds no more.
+        /// Takes the object out of its container and its tasks' outputs; its reference binds no more.
         /// </summary>
         public void Delete()
         {
             _reference.IsDeleted = true;
             _reference.Container.References.Remove(_reference);
+            foreach (var output in _reference.Container.GetDataReferencesByType(nameof(TaskOutput)).BindWherePossible<TaskOutput>())
+                output.AllOutputObjects.Remove(this);
         }
     }
 }
