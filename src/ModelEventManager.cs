@@ -160,14 +160,14 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
         public static IEnumerable<Model> GetModelsFromContainer(DataContainerReference containerReference)
         {
             var project = CurrentContext.AsQueryContext.Project;
-            // The lock is released when the method returns, but the query is lazy, so the binding
-            // runs later when the caller enumerates it, outside this lock.
+            // The query is run into a list inside the lock, so the lookup and binding are done
+            // before the lock is released.
             using (CurrentContext.AsCommandContext.ContainerReadLockRecursive(containerReference))
             {
                 return
-                    from taskOutput in project.GetDataReferencesByType(containerReference, typeof(TaskOutput).Name).BindWherePossible<TaskOutput>()
+                    (from taskOutput in project.GetDataReferencesByType(containerReference, typeof(TaskOutput).Name).BindWherePossible<TaskOutput>()
                     from outputObject in taskOutput.AllOutputObjects.OfType<Model>()
-                    select outputObject;
+                    select outputObject).ToList();
             }
         }
     }

@@ -99,8 +99,10 @@ namespace Tests
             host.OutputsGenerated();
             host.Publish(GraphicsEventManager.TaskFailedEventName, ("Task", task.GetDataReference()));
             host.Publish("ClearModelEventName", ("Model", model.GetDataReference()));
+            var models = ModelEventManager.GetModelsFromContainer(host.Study);
             host.Delete(model);
 
+            Assert.Equal(new[] { model }, models);
             var update = new[] { "a clear", "b clear", "a update", "b update" };
             var expected = new[] { "a created", "b created", "a created", "b created" }
                 .Concat(update).Concat(update).Concat(update)
