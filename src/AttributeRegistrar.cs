@@ -95,18 +95,16 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
 
         private void RegisterGeometryEdgeAttributeSet(Model model,
                                                       IEnumerable<ulong> edgeRegionIds,
-                                                      IBoostSharedPtr vertexSupplierIn,
+                                                      IBoostSharedPtr vertexSupplier,
                                                       IBoostSharedPtr edgeSupplier)
         {
             var edgeAttributeSetKey = AttributeSetKeyGenerator.GenerateEdgeAttributeSetKey(model.GetDataReference());
-            var vertexSupplier = vertexSupplierIn;
             _attributeRepository.AddElementalAttributeSet1D(edgeAttributeSetKey, edgeRegionIds, vertexSupplier, edgeSupplier);
         }
 
-        private void RegisterGeometryVertexAttributeSet(Model model, IEnumerable<ulong> vertexRegionIds, IBoostSharedPtr vertexSupplierIn)
+        private void RegisterGeometryVertexAttributeSet(Model model, IEnumerable<ulong> vertexRegionIds, IBoostSharedPtr vertexSupplier)
         {
             var vertexAttributeSetKey = AttributeSetKeyGenerator.GenerateVertexAttributeSetKey(model.GetDataReference());
-            var vertexSupplier = vertexSupplierIn;
             _attributeRepository.AddNodalAttributeSet(vertexAttributeSetKey, vertexRegionIds, vertexSupplier);
         }
 
@@ -121,18 +119,16 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
 
             _supplierFactory.MakeStreamlineAttributeSuppliers(
                 modelSession.ServerAddress, modelSession.ServerPort, (int)model.GetConfiguration().Id, model.GetLengthUnitString(),
-                out var faceSupplier, out var vertexSupplier, out var normalSupplier, out var edgeSupplier, out var bodySupplier);
+                out var topologySupplier, out var vertexSupplier, out var faceSupplier, out var edgeSupplier, out var normalSupplier);
 
-            // The topology supplier is registered first, then its face supplier gives the vertex,
-            // edge and face id lists the attribute sets are keyed on.
-            _topologyRepository.AddTopologySupplier(key, faceSupplier);
-            TopologyHelperMethods.GetLazyDomainIdLists(faceSupplier, out var vertexIds, out var edgeIds, out var faceIds);
+            // The topology supplier is registered first, then it gives the vertex, edge and face id
+            // lists the attribute sets are keyed on.
+            _topologyRepository.AddTopologySupplier(key, topologySupplier);
+            TopologyHelperMethods.GetLazyDomainIdLists(topologySupplier, out var vertexIds, out var edgeIds, out var faceIds);
 
             RegisterGeometryVertexAttributeSet(model, vertexIds, vertexSupplier);
             RegisterGeometryEdgeAttributeSet(model, edgeIds, vertexSupplier, edgeSupplier);
-            // Arguments are passed by position: the face set receives bodySupplier as its normal
-            // supplier and normalSupplier as its face supplier.
-            RegisterGeometryFaceAttributeSet(model, faceIds, vertexSupplier, bodySupplier, normalSupplier);
+            RegisterGeometryFaceAttributeSet(model, faceIds, vertexSupplier, normalSupplier, faceSupplier);
         }
 
         /// <summary>
