@@ -46,7 +46,7 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
         /// <param name="address">Url to communicate with the service.</param>
         /// <param name="port">Port to communicate with the service.</param>
         /// <param name="configID">Configuration ID for supplier which determines launch method, None for local service</param>
-        /// <param name="uints">Geometry units.</param>
+        /// <param name="units">Geometry units.</param>
         /// <param name="topologySupplier">Wrapped topology supplier required by the attribute.</param>
         /// <param name="vertexSupplier">Wrapped vertex supplier required by the attribute.</param>
         /// <param name="faceSupplier">Wrapped face supplier required by the attribute.</param>
@@ -56,7 +56,7 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
             string address,
             int port,
             int configID,
-            string uints,
+            string units,
             out IBoostSharedPtr topologySupplier,
             out IBoostSharedPtr vertexSupplier,
             out IBoostSharedPtr faceSupplier,

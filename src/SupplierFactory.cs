@@ -39,7 +39,7 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
             string address,
             int port,
             int configID,
-            string uints,
+            string units,
             out IBoostSharedPtr topologySupplier,
             out IBoostSharedPtr vertexSupplier,
             out IBoostSharedPtr faceSupplier,
@@ -47,7 +47,7 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
             out IBoostSharedPtr normalSupplier)
         {
             topologySupplier = MakeModelManagerServiceConfigurationTopologySupplier(address, port, configID);
-            vertexSupplier = MakeVertexSupplier(uints);
+            vertexSupplier = MakeVertexSupplier(units);
             faceSupplier = MakeFaceElementSupplier();
             edgeSupplier = MakeEdgeElementSupplier();
             normalSupplier = MakeFaceVertexNormalSupplier();
