@@ -150,10 +150,8 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation {
         private Vector3 GetScaleFactors(IEnumerable<IWrapReference> topologicalReferences, IExecutionScope executionScope)
         {
             Point3DUnited min, max;
-            // The out arguments are swapped relative to GetCentroid, so diff here is max minus min
-            // as usual.
-            topologicalReferences.GetEntityBoundingBox(executionScope, out max, out min);
-            var diff = min - max;
+            topologicalReferences.GetEntityBoundingBox(executionScope, out min, out max);
+            var diff = max - min;
             if (DoubleComparator.Equals(diff.GetMagnitude().Value, 0))
             {
                 return new Vector3(1, 1, 1);
