@@ -197,8 +197,8 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
                 if (modelScope == null || modelScope != model)
                     continue;
 
-                foreach (var reference2 in cappingSurface.GetCappingReferences())
-                    yield return reference2;
+                foreach (var cappingReference in cappingSurface.GetCappingReferences())
+                    yield return cappingReference;
             }
         }
     }

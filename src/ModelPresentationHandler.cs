@@ -86,7 +86,7 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
         private void HACK_AddEdgeColors(Model model, ITopologyAppearance appearanceSynchronizer)
         {
             HashSet<ulong> hackEdgeIds = new HashSet<ulong>();
-            var r = new TopologyAppearanceCategory("temporary_edge color");
+            var edgeColorCategory = new TopologyAppearanceCategory("temporary_edge color");
 
             // Gathers every edge id of the active bodies so all edges get the default edge colour
             // under one category.
@@ -102,7 +102,7 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
             }
 
             appearanceSynchronizer.SetAppearanceMaterials(
-                r,
+                edgeColorCategory,
                 hackEdgeIds.Select(id => new Tuple<ulong, AppearanceKey>(id, AppearanceUtilities.DefaultEdgeColor)));
         }
 
