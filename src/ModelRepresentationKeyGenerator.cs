@@ -31,8 +31,6 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation {
         /// </summary>
         ///
         /// <param name="modelDataRef">the DataReference to the Model </param>
-        ///
-        /// <implementation status="OBSERVED"> Returns RepresentationKey("analytic topology of " + Name)</implementation>
         public static RepresentationKey GenerateAnalyticRepresentationKey(DataReference modelDataRef) {
             return new RepresentationKey("analytic topology of " + modelDataRef.Name);
         }
