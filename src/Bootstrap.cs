@@ -99,12 +99,11 @@ namespace Melmedex.Study.ModelManagerService.Application.Presentation
 	                                                    ModelEventManager modelEventManager,
 	                                                    HACK_BaseColorRepository baseColorRepository)
         {
-            // The list is local and dropped on return; the handler stays alive through whatever
-            // its constructor subscribes to.
-            var disposables = new List<IDisposable>();
-            disposables.Add(new ModelPresentationHandler(modelEventManager,
+            // The instance is not held here; its subscription in the constructor keeps it alive
+            // for the session.
+            new ModelPresentationHandler(modelEventManager,
                 representationFactory,
-                synchronizerFactory, baseColorRepository));
+                synchronizerFactory, baseColorRepository);
         }
     }
 }
